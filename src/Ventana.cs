@@ -826,8 +826,10 @@ namespace EllaNex {
     case "Limpiar":  return "Buscando basura para limpiar";
     case "Espacio":  return "Midiendo lo que ocupa cada carpeta";
     case "Buscar":   return "Buscando archivos";
-    // On "A fondo", any option other than duplicates gets the installers title.
-    case "A fondo":  return aviso.StartsWith("Buscando duplicados") ? "Buscando copias repetidas" : "Revisando instaladores viejos";
+    case "A fondo":
+     if (aviso.StartsWith("Buscando duplicados")) return "Buscando copias repetidas";
+     if (aviso.StartsWith("Revisando Descargas")) return "Revisando instaladores viejos";
+     break;
    }
    return aviso.TrimEnd('.');
   }

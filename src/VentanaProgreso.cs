@@ -43,7 +43,7 @@ namespace EllaNex
             }
         }
         /// <summary>Siguiente parte del trabajo: lo que va a hacer y medido en qué (elementos o bytes), para reiniciar el cálculo del tiempo restante.</summary>
-        public static void Fijar(long totalTrabajo, bool bytes)
+        public static void Fijar(long totalTrabajo, bool bytes = false)
         {
             lock (cerrojo)
             {
@@ -54,7 +54,7 @@ namespace EllaNex
             }
         }
         /// <summary>Suma trabajo hecho, en las unidades fijadas con Fijar.</summary>
-        public static void Sumar(long cantidad) { if (cantidad > 0) Interlocked.Add(ref hecho, cantidad); }
+        public static void Sumar(long cantidad = 1) { if (cantidad > 0) Interlocked.Add(ref hecho, cantidad); }
         /// <summary>Número de archivos de la parte actual. Si se fija, el tiempo restante se calcula por ellos.</summary>
         public static void FijarElementos(long n) { Interlocked.Exchange(ref elemTotal, Math.Max(0, n)); Interlocked.Exchange(ref elemHecho, 0); lock (cerrojo) { muestras.Clear(); mostrado = -1; } }
         /// <summary>Cuenta un elemento más hecho.</summary>
@@ -330,7 +330,7 @@ namespace EllaNex
             }
         }
         // Rellena el rectángulo con los extremos redondos.
-        static void Redondo(Graphics g, Brush b, RectangleF r)
+        internal static void Redondo(Graphics g, Brush b, RectangleF r)
         {
             // The arcs use the smaller side as diameter, so a short rectangle becomes a circle
             // instead of inverted arcs.
