@@ -19,8 +19,11 @@ namespace EllaNex
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         }
 
+        protected override Size DefaultSize { get { return new Size(Estilo.S(200), Estilo.S(10)); } }
+
         protected override void OnPaint(PaintEventArgs e)
         {
+            if (Width < 2 || Height < 2) return;
             var g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.Clear(Parent != null ? Parent.BackColor : BackColor);
