@@ -1,92 +1,94 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using EllaNex;
 using Xunit;
 
-// Licencia, Actualizador y la IA contra el suplente de los servidores (stubs/servidor.py).
-public class ServidoresTests
+namespace EllaNex.Tests
 {
-    // Arranca el suplente en un puerto libre y apunta ahí el servidor de EllaNex; al terminar lo
-    // para y deja los ajustes como estaban.
-    sealed class Suplente : IDisposable
+    // Licencia, Actualizador y la IA contra el suplente de los servidores (stubs/servidor.py).
+    public class ServidoresTests
     {
-        readonly Process proceso;
-        readonly string servidorEllaNex = Ajustes.Instancia.ServidorEllaNex, servidor = Ajustes.Instancia.Servidor, clave = Ajustes.Instancia.ClaveCifrada;
-        readonly DateTime comprobada = Ajustes.Instancia.LicComprobada;
-        public readonly string Url;
-
-        public Suplente(string argumentos)
+        // Arranca el suplente en un puerto libre y apunta ahí el servidor de EllaNex; al terminar lo
+        // para y deja los ajustes como estaban.
+        sealed class Suplente : IDisposable
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "stubs", "servidor.py"))) dir = Path.GetDirectoryName(dir.TrimEnd('/', '\\'));
-            proceso = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "servidor.py") + "\" --port 0 " + argumentos) { UseShellExecute = false, RedirectStandardOutput = true });
-            Ajustes.Instancia.ServidorEllaNex = Url = proceso.StandardOutput.ReadLine();
+            readonly Process proceso;
+            readonly string servidorEllaNex = Ajustes.Instancia.ServidorEllaNex, servidor = Ajustes.Instancia.Servidor, clave = Ajustes.Instancia.ClaveCifrada;
+            readonly DateTime comprobada = Ajustes.Instancia.LicComprobada;
+            public readonly string Url;
+
+            public Suplente(string argumentos)
+            {
+                var dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(dir, "stubs", "servidor.py"))) dir = Path.GetDirectoryName(dir.TrimEnd('/', '\\'));
+                proceso = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "servidor.py") + "\" --port 0 " + argumentos) { UseShellExecute = false, RedirectStandardOutput = true });
+                Ajustes.Instancia.ServidorEllaNex = Url = proceso.StandardOutput.ReadLine();
+            }
+
+            public void Dispose()
+            {
+                try { proceso.Kill(); } catch { }
+                var a = Ajustes.Instancia;
+                a.ServidorEllaNex = servidorEllaNex; a.Servidor = servidor; a.ClaveCifrada = clave; a.LicComprobada = comprobada;
+                a.Guardar();
+            }
         }
 
-        public void Dispose()
+        [Fact]
+        public void ActivarSinClaveYRechazada()
         {
-            try { proceso.Kill(); } catch { }
-            var a = Ajustes.Instancia;
-            a.ServidorEllaNex = servidorEllaNex; a.Servidor = servidor; a.ClaveCifrada = clave; a.LicComprobada = comprobada;
-            a.Guardar();
+            using (new Suplente(""))
+            {
+                // La clave vacía no llega al servidor; la que llega, el suplente la rechaza.
+                Assert.Equal("Pega la clave que te llegó por email.", Licencia.Activar(" ").Error);
+                var r = Licencia.Activar("EN-1234");
+                Assert.False(r.Ok);
+                Assert.Equal("Esta clave no es válida.", r.Error);
+                Assert.Equal("", Ajustes.Instancia.LicClave);
+                // Comprobada hace poco: no pregunta; forzada, sí.
+                Ajustes.Instancia.LicComprobada = DateTime.UtcNow.AddHours(-1);
+                Assert.True(Licencia.Actualizar(false).Ok);
+                Assert.Equal("Esta clave no es válida.", Licencia.Actualizar(true).Error);
+                Ajustes.Instancia.ServidorEllaNex = "http://127.0.0.1:1";
+                Assert.Equal("No he podido conectar con el servidor de EllaNex.", Licencia.Activar("EN-1234").Error);
+            }
         }
-    }
 
-    [Fact]
-    public void ActivarSinClaveYRechazada()
-    {
-        using (new Suplente(""))
+        [Fact]
+        public void ActualizacionConsultaDescargaYSumaMala()
         {
-            // La clave vacía no llega al servidor; la que llega, el suplente la rechaza.
-            Assert.Equal("Pega la clave que te llegó por email.", Licencia.Activar(" ").Error);
-            var r = Licencia.Activar("EN-1234");
-            Assert.False(r.Ok);
-            Assert.Equal("Esta clave no es válida.", r.Error);
-            Assert.Equal("", Ajustes.Instancia.LicClave);
-            // Comprobada hace poco: no pregunta; forzada, sí.
-            Ajustes.Instancia.LicComprobada = DateTime.UtcNow.AddHours(-1);
-            Assert.True(Licencia.Actualizar(false).Ok);
-            Assert.Equal("Esta clave no es válida.", Licencia.Actualizar(true).Error);
-            Ajustes.Instancia.ServidorEllaNex = "http://127.0.0.1:1";
-            Assert.Equal("No he podido conectar con el servidor de EllaNex.", Licencia.Activar("EN-1234").Error);
+            var exe = typeof(Licencia).Assembly.Location;
+            using (new Suplente("--version 9.0 --notas Novedades --exe \"" + exe + "\""))
+            {
+                var i = Actualizador.Consultar();
+                Assert.True(Actualizador.HayNueva(i));
+                int visto = -1;
+                var bajado = Actualizador.Descargar(i, p => visto = p);
+                Assert.Equal(100, visto);
+                Assert.Equal(File.ReadAllBytes(exe), File.ReadAllBytes(bajado));
+                i.Sha256 = "00";
+                Assert.Equal("La descarga no es correcta; no la instalo.", Assert.Throws<Exception>(() => Actualizador.Descargar(i, null)).Message);
+                Assert.False(File.Exists(bajado));
+                Actualizador.Limpiar();
+            }
+            Assert.False(Actualizador.HayNueva(new Actualizador.Info { Version = "2.1" }) || Actualizador.HayNueva(new Actualizador.Info { Version = "nueva" }));
+            using (new Suplente("")) Assert.Null(Actualizador.Consultar());
         }
-    }
 
-    [Fact]
-    public void ActualizacionConsultaDescargaYSumaMala()
-    {
-        var exe = typeof(Licencia).Assembly.Location;
-        using (new Suplente("--version 9.0 --notas Novedades --exe \"" + exe + "\""))
+        [Fact]
+        public void IAConRondaDeHerramientaYClaveMala()
         {
-            var i = Actualizador.Consultar();
-            Assert.True(Actualizador.HayNueva(i));
-            int visto = -1;
-            var bajado = Actualizador.Descargar(i, p => visto = p);
-            Assert.Equal(100, visto);
-            Assert.Equal(File.ReadAllBytes(exe), File.ReadAllBytes(bajado));
-            i.Sha256 = "00";
-            Assert.Equal("La descarga no es correcta; no la instalo.", Assert.Throws<Exception>(() => Actualizador.Descargar(i, null)).Message);
-            Assert.False(File.Exists(bajado));
-            Actualizador.Limpiar();
-        }
-        Assert.False(Actualizador.HayNueva(new Actualizador.Info { Version = "2.1" }) || Actualizador.HayNueva(new Actualizador.Info { Version = "nueva" }));
-        using (new Suplente("")) Assert.Null(Actualizador.Consultar());
-    }
-
-    [Fact]
-    public void IAConRondaDeHerramientaYClaveMala()
-    {
-        using (var s = new Suplente("--clave buena"))
-        {
-            var a = Ajustes.Instancia;
-            a.Servidor = s.Url + "/v1/messages";
-            a.Clave = "buena";
-            // El suplente pide diagnostico_pc y contesta citando la primera línea del informe.
-            var r = new AgenteIA().Conversar("¿me explicas qué hace diagnostico_pc?", null, null, null);
-            Assert.Contains(Diagnostico.Informe().Split('\n')[0].Trim(), r);
-            a.Clave = "mala";
-            Assert.Equal("La clave de la IA no es valida. Revisala en Ajustes.", Assert.Throws<Exception>(() => new AgenteIA().Conversar("hola", null, null, null)).Message);
+            using (var s = new Suplente("--clave buena"))
+            {
+                var a = Ajustes.Instancia;
+                a.Servidor = s.Url + "/v1/messages";
+                a.Clave = "buena";
+                // El suplente pide diagnostico_pc y contesta citando la primera línea del informe.
+                var r = new AgenteIA().Conversar("¿me explicas qué hace diagnostico_pc?", null, null, null);
+                Assert.Contains(Diagnostico.Informe().Split('\n')[0].Trim(), r);
+                a.Clave = "mala";
+                Assert.Equal("La clave de la IA no es valida. Revisala en Ajustes.", Assert.Throws<Exception>(() => new AgenteIA().Conversar("hola", null, null, null)).Message);
+            }
         }
     }
 }
