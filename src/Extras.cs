@@ -334,7 +334,7 @@ namespace EllaNex
                 if (suma + a.Length > margen) continue;            // uno más pequeño puede caber aunque este no
                 // The path relative to the profile is recreated under the destination root, so the
                 // folder structure is kept.
-                string rel = a.FullName.Substring(perfil.Length).TrimStart('\\');
+                string rel = a.FullName.Substring(perfil.Length).TrimStart('\\', '/');
                 lista.Add(new ArchivoInfo { Ruta = a.FullName, Bytes = a.Length, Fecha = a.LastWriteTime });
                 destinos[a.FullName] = Path.Combine(raizDestino, rel);
                 suma += a.Length;
