@@ -14,13 +14,6 @@ namespace EllaNex.Tests
     {
         static Propuesta Chat(string orden) { return Asistente.Interpretar(orden).Tarea(null, () => false); }
 
-        static string Nueva(string ruta)
-        {
-            if (Directory.Exists(ruta)) Directory.Delete(ruta, true);
-            Directory.CreateDirectory(ruta);
-            return ruta;
-        }
-
         static string Crecimiento { get { return Path.Combine(Util.CarpetaDatos, "crecimiento.txt"); } }
 
         // Un degradado que oscurece hacia un lado arriba y hacia el otro abajo, con ruido para que pese.
@@ -45,7 +38,7 @@ namespace EllaNex.Tests
         [Fact]
         public void FotosCasiIgualesMarcaLaCopiaMasLigera()
         {
-            string d = Nueva(Path.Combine(Util.Perfil, "Pictures", "Parecidas"));
+            string d = MotorParte1Tests.Nueva(Path.Combine(Util.Perfil, "Pictures", "Parecidas"));
             string buena = Path.Combine(d, "playa.jpg"), ligera = Path.Combine(d, "playa (WhatsApp).jpg"), otra = Path.Combine(d, "monte.jpg");
             Foto(buena, false, 800, 95); Foto(ligera, false, 640, 60); Foto(otra, true, 800, 95);
             try
@@ -64,7 +57,7 @@ namespace EllaNex.Tests
         public void ProgramasQueNoUsasListaLoViejoConSuTamanoYNoLoReciente()
         {
             const string desinst = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
-            string vieja = Nueva(Path.Combine(Util.Perfil, "Programas", "Editor Antiguo")), nueva = Nueva(Path.Combine(Util.Perfil, "Programas", "Agenda Nueva"));
+            string vieja = MotorParte1Tests.Nueva(Path.Combine(Util.Perfil, "Programas", "Editor Antiguo")), nueva = MotorParte1Tests.Nueva(Path.Combine(Util.Perfil, "Programas", "Agenda Nueva"));
             File.WriteAllBytes(Path.Combine(vieja, "editor.dat"), new byte[300000]);
             Action<string, string, DateTime> entrada = (nombre, carpeta, fecha) =>
             {
@@ -94,7 +87,7 @@ namespace EllaNex.Tests
         public void QueHaCrecidoApuntaLaPrimeraVezYLuegoNombraLaCarpeta()
         {
             File.Delete(Crecimiento);
-            string d = Nueva(Path.Combine(Util.Perfil, "Crece"));
+            string d = MotorParte1Tests.Nueva(Path.Combine(Util.Perfil, "Crece"));
             try
             {
                 Assert.Contains("primera vez", Chat("que ha crecido").Explicacion);

@@ -11,7 +11,7 @@ namespace EllaNex.Tests
     {
         static readonly DateTime Antes = DateTime.Now.AddDays(-3);
 
-        static string Nueva(string ruta)
+        internal static string Nueva(string ruta)
         {
             if (Directory.Exists(ruta)) Directory.Delete(ruta, true);
             Directory.CreateDirectory(ruta);
