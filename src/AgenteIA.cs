@@ -197,9 +197,11 @@ HERRAMIENTAS DE WINDOWS QUE PUEDES SUGERIR (id: nombre - para qué):
                         });
                     }
                 }
-                // The loop goes on only while the model asked for tools and got results back. The
-                // results go back as a single user turn, in the same order as the tool_use blocks.
-                if (resultados.Count == 0 || r["stop_reason"] as string != "tool_use") break;
+                // The loop goes on while the model asked for tools and got results back, whatever
+                // the stop reason (a reply cut at max_tokens may still hold a tool call, and every
+                // tool_use needs its tool_result). The results go back as a single user turn, in the
+                // same order as the tool_use blocks.
+                if (resultados.Count == 0) break;
                 mensajes.Add(new Dictionary<string, object> { { "role", "user" }, { "content", resultados } });
             }
             return respuesta.ToString().Trim();
@@ -250,9 +252,9 @@ HERRAMIENTAS DE WINDOWS QUE PUEDES SUGERIR (id: nombre - para qué):
                 peticion.Headers["x-ellanex-version"] = "2.1";
             }
             else Licencia.Identificar(peticion);
-            using (var subida = peticion.GetRequestStream()) subida.Write(cuerpo, 0, cuerpo.Length);
             try
             {
+                using (var subida = peticion.GetRequestStream()) subida.Write(cuerpo, 0, cuerpo.Length);
                 using (var resp = (HttpWebResponse)peticion.GetResponse())
                 using (var lector = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                 {

@@ -102,6 +102,12 @@ namespace EllaNex
 
         public bool ProActivo { get { return Licencia.IADisponible; } }
 
+        /// <summary>
+        /// True when the file exists but could not be read (for example, locked by another
+        /// program): Guardar then leaves it as it is instead of writing the defaults over it.
+        /// </summary>
+        private bool sinLeer;
+
         private string Ruta
         {
             get { return Path.Combine(Util.CarpetaDatos, "ajustes.txt"); }
@@ -109,7 +115,7 @@ namespace EllaNex
 
         /// <summary>
         /// Every failure is swallowed, so a missing or corrupt file leaves the field defaults in
-        /// place.
+        /// place; a file that cannot be read is also kept from being overwritten.
         /// </summary>
         public void Cargar()
         {
@@ -173,14 +179,15 @@ namespace EllaNex
                     else if (clave == "lic_comprobada") { long t; if (long.TryParse(valor, out t)) LicComprobada = new DateTime(t, DateTimeKind.Utc); }
                 }
             }
+            catch (IOException) { sinLeer = true; }
             catch { }
         }
 
         /// <summary>
         /// Writes every field on every call; Cargar reads exactly these key names, so renaming one
-        /// here loses that setting on the next load.
+        /// here loses that setting on the next load. Returns false when nothing was written.
         /// </summary>
-        public void Guardar()
+        public bool Guardar()
         {
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("servidor=" + Servidor);
@@ -207,10 +214,12 @@ namespace EllaNex
             sb.AppendLine("lic_pro_hasta=" + LicProHasta.Ticks);
             sb.AppendLine("lic_hasta=" + LicHasta.Ticks);
             sb.AppendLine("lic_comprobada=" + LicComprobada.Ticks);
-            // A failed write is ignored silently, yet the protected-folder refresh below still
-            // runs.
-            try { File.WriteAllText(Ruta, sb.ToString(), Encoding.UTF8); } catch { }
+            // A failed or skipped write is reported to the caller, yet the protected-folder refresh
+            // below still runs.
+            bool escrito = !sinLeer;
+            if (escrito) try { File.WriteAllText(Ruta, sb.ToString(), Encoding.UTF8); } catch { escrito = false; }
             Util.ReiniciarProtegidas();
+            return escrito;
         }
     }
 }

@@ -100,7 +100,7 @@ namespace EllaNex
                 new[] { "programas" }, false),
 
             new Problema(new[] {
-                "actualiza(r)? windows", "actualizaciones", "windows update", "actualizar el pc"},
+                "actualiza(r)? windows", "actualizaciones(?! antiguas)", "windows update", "actualizar el pc"},
                 "Conviene tener Windows al d\u00eda: las actualizaciones arreglan fallos y cierran agujeros de seguridad.\n\n" +
                 "1. Abre Windows Update y pulsa Buscar actualizaciones:\n[[abrir:actualizaciones]]\n" +
                 "2. Cuando termine de instalar, reinicia:\n[[reiniciar]]",
@@ -307,7 +307,7 @@ namespace EllaNex
             t = Regex.Replace(t, "^(por favor|porfa|me puedes|puedes|podrias|quiero que|necesito que)\\s+", "").Trim();
 
             // Preguntas de explicación: van antes de "limpia|limpiar", o se ejecutaría la orden en vez de responder.
-            if (Hay(t, "ayuda", "que puedes", "que sabes", "como funciona", "menu", "que haces", "para que sirves")) { r.Texto = Ayuda; return r; }
+            if (Hay(t, "ayuda(?!\\w* a )", "que puedes", "que sabes", "como funciona", "menu", "que haces", "para que sirves")) { r.Texto = Ayuda; return r; }
 
             // The short replies are matched against the whole trimmed text, not with Hay.
             // Otherwise "no" or "si" would fire inside any sentence. "si, aplica" can never match,
@@ -343,14 +343,15 @@ namespace EllaNex
                                 "quitaste", "borraste", "has hecho", "hiciste", "se ha borrado", "quitado", "borrado", "eliminado");
             if (esPregunta || Hay(t, "que tipo", "que has", "que hiciste", "que se ha", "dime que"))
             {
-                // Questions that look back on past work, or that mention basura or cuarentena,
-                // only produce a report. Nothing in this branch changes the disk.
-                if (esPasado || Hay(t, "basura", "cuarentena"))
+                // Questions that look back on past work, or that mention basura or cuarentena
+                // without asking to empty or clean them, only produce a report. Nothing in this
+                // branch changes the disk.
+                if (esPasado || (Hay(t, "basura", "cuarentena") && !Hay(t, "vacia", "vaciar", "limpia", "borra", "elimina", "libera")))
                 { r.Texto = "Miro qu\u00e9 he quitado y qu\u00e9 hay en la cuarentena..."; r.Tarea = (p, c) => Motor.InformeCuarentena(); return r; }
             }
 
             // deshacer
-            if (Hay(t, "deshaz", "deshacer", "vuelve atras", "volver atras", "recupera", "restaura", "me he equivocado"))
+            if (Hay(t, "deshaz", "deshacer", "vuelve atras", "volver atras", "recupera", "restaura(?!cion|r (el )?sistema)", "me he equivocado"))
             { r.Texto = "Miro qué fue lo último que hice..."; r.Tarea = (p, c) => Motor.DeshacerUltima(); return r; }
 
             // cuarentena

@@ -285,11 +285,11 @@ namespace EllaNex {
     public void MarcarPorTamano(bool quitarPequenas) {
       foreach (var g in grupos.Where(PasaFiltro)) {
         // With quitarPequenas the largest file comes first and is kept. Otherwise the smallest is
-        // kept. All others are marked, ignoring Bloqueado.
+        // kept. All others are marked, except blocked files, which stay as they are.
         var q = quitarPequenas ? g.OrderByDescending(x => x.Bytes) : g.OrderBy(x => x.Bytes);
         // de las que empatan en tamaño, se queda una
         var aQuedarse = q.ThenBy(x => x.Sugerido ? 1 : 0).ThenByDescending(x => FechaDe(x)).First();
-        foreach (var x in g) x.Marcado = x != aQuedarse;
+        foreach (var x in g) if (!x.Bloqueado) x.Marcado = x != aQuedarse;
       }
       Sincronizar();
     }
@@ -403,9 +403,11 @@ namespace EllaNex {
 
       Image enCache;
       // A cache hit is shown straight away. A miss is queued for the loader. The cache is read
-      // here without its lock.
-      if (cache.TryGetValue(e.Ruta, out enCache)) img.Image = enCache;
-      else lock (pendientes) pendientes.Enqueue(Tuple.Create(e.Ruta, img));
+      // under its lock, because the loader writes it from its own thread.
+      lock (cache) {
+        if (cache.TryGetValue(e.Ruta, out enCache)) img.Image = enCache;
+        else lock (pendientes) pendientes.Enqueue(Tuple.Create(e.Ruta, img));
+      }
       return f;
     }
 
@@ -545,8 +547,8 @@ namespace EllaNex {
       // Se omite cuando sinIcono=true, porque en ese caso el llamador prefiere un recuadro en blanco antes que un icono.
       if (sinIcono) return null;
       try {
-        var ico = System.Drawing.Icon.ExtractAssociatedIcon(ruta);
-        if (ico != null) return ico.ToBitmap();
+        using (var ico = System.Drawing.Icon.ExtractAssociatedIcon(ruta))
+          if (ico != null) return ico.ToBitmap();
       } catch { }
       return null;
     }

@@ -260,7 +260,7 @@ namespace EllaNex
                 var icono = new PictureBox { Location = new Point(Estilo.S(12), Estilo.S(8)), Size = new Size(Estilo.S(32), Estilo.S(32)), SizeMode = PictureBoxSizeMode.Zoom };
                 // The icon lookup can fail, for example if the file is missing or access is
                 // denied; the row is then shown without an icon.
-                try { var ico = Icon.ExtractAssociatedIcon(a.Ruta); if (ico != null) icono.Image = ico.ToBitmap(); } catch { }
+                try { using (var ico = Icon.ExtractAssociatedIcon(a.Ruta)) if (ico != null) icono.Image = ico.ToBitmap(); } catch { }
                 var l1 = new System.Windows.Forms.Label { Text = Path.GetFileName(a.Ruta), Font = Estilo.F(9.5f, FontStyle.Bold), ForeColor = Estilo.Texto, AutoEllipsis = true, Location = new Point(Estilo.S(52), Estilo.S(5)), Size = new Size(ancho - Estilo.S(250), Estilo.S(19)) };
                 var l2 = new System.Windows.Forms.Label { Text = Galeria.Corta(Path.GetDirectoryName(a.Ruta) ?? ""), Font = Estilo.F(8.5f), ForeColor = Estilo.TextoSuave, AutoEllipsis = true, Location = new Point(Estilo.S(52), Estilo.S(24)), Size = new Size(ancho - Estilo.S(250), Estilo.S(16)) };
                 var lt = new System.Windows.Forms.Label { Text = Util.Tamano(a.Bytes), Font = Estilo.F(10f, FontStyle.Bold), ForeColor = Estilo.Texto, TextAlign = ContentAlignment.MiddleRight, Location = new Point(ancho - Estilo.S(190), Estilo.S(5)), Size = new Size(Estilo.S(180), Estilo.S(19)) };

@@ -209,9 +209,10 @@ namespace EllaNex
             foreach (var l in lnks) { try { File.Delete(l); } catch { } }
             try { Registry.CurrentUser.DeleteSubKeyTree(ClaveRegistro, false); } catch { }
             try { Vigilante.Quitar(); } catch { }
-            // El .exe no puede borrarse a sí mismo: se lanza una orden que lo hace al acabar.
-            try { Process.Start(new ProcessStartInfo("cmd.exe", "/c timeout /t 2 /nobreak >nul & rd /s /q \"" + Carpeta + "\"") { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden }); } catch { }
             MessageBox.Show("EllaNex se ha desinstalado. Gracias por usarlo.", "EllaNex", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            // El .exe no puede borrarse a sí mismo: se lanza una orden que lo hace al acabar.
+            // Va después del aviso, para que el programa ya haya cerrado cuando pasen los 2 s.
+            try { Process.Start(new ProcessStartInfo("cmd.exe", "/c timeout /t 2 /nobreak >nul & rd /s /q \"" + Carpeta + "\"") { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden }); } catch { }
         }
     }
 }

@@ -748,13 +748,13 @@ namespace EllaNex {
     // Blank lines are dropped so the protected-folder list holds only real paths.
     c.Protegidas = prot.Lines.Select(x => x.Trim()).Where(x => x != "").ToList();
     c.Vigilante = vig.Checked;
-    c.Guardar();
+    bool guardado = c.Guardar();
     // The background check is installed or removed only for an installed copy or in development
     // mode, off the UI thread. Errors are ignored so saving always completes.
     if (Instalador.EsInstalado || Licencia.Desarrollo) { var exe0 = Application.ExecutablePath; var on = c.Vigilante; Task.Run(delegate { try { if (on) Vigilante.Asegurar(exe0); else Vigilante.Quitar(); } catch { } }); }
     ia.Reiniciar();
     ActualizarPie();
-    Decir("Ajustes guardados.", false);
+    Decir(guardado ? "Ajustes guardados." : "No he podido guardar los ajustes. Prueba otra vez en un momento.", false);
    };
    filaG.Controls.Add(guardar);
    if (!Util.EsAdmin()) {
@@ -989,7 +989,10 @@ namespace EllaNex {
       "EllaNex", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) != DialogResult.Yes) return;
      // Both buttons are disabled before Aplicar runs so a second click cannot start another run
      // while the first is pending.
-     ap.Enabled = false; no.Enabled = false; Aplicar(p, panel); };
+     ap.Enabled = false; no.Enabled = false; Aplicar(p, panel);
+     // Aplicar marks the proposal as applied when it starts; if it stopped before that (busy, or
+     // no plan), the buttons come back so it can be applied later.
+     if (!p.Aplicada) { ap.Enabled = true; no.Enabled = true; } };
     Registrar(p, ap, no);
     no.Click += delegate {
      Decir("Vale, no he tocado nada.", false);
@@ -1361,9 +1364,8 @@ namespace EllaNex {
    if (ocupado) { Decir("Estoy terminando otra tarea; en cuanto acabe te atiendo (o pulsa Cancelar, abajo).", false); return; }
    if (r.Especial == "aplicar") {
     if (ult == null) { Decir("No tengo nada pendiente de aplicar. Dime que quieres hacer, por ejemplo \"limpia el PC\".", false); return; }
-    // This check ignores Bloqueado, unlike the page button, so Aplicar may still find nothing to
-    // act on.
-    if (ult.Elementos != null && ult.Elementos.Count > 0 && !ult.Elementos.Any(x => x.Marcado)) { Decir("No hay nada marcado en \"" + ult.Titulo + "\". Marca lo que quieras quitar y pulsa Aplicar.", false); return; }
+    // Like the page button, blocked items do not count as marked.
+    if (ult.Elementos != null && ult.Elementos.Count > 0 && !ult.Elementos.Any(x => x.Marcado && !x.Bloqueado)) { Decir("No hay nada marcado en \"" + ult.Titulo + "\". Marca lo que quieras quitar y pulsa Aplicar.", false); return; }
     Decir("Aplico: " + ult.Titulo + ".", false);
     Aplicar(ult, PanelDe(ult));
     return;

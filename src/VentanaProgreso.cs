@@ -233,6 +233,7 @@ namespace EllaNex
             Resize += (s, e) => Colocar();
             Paint += (s, e) => { using (var p = new Pen(Estilo.SuaveBorde)) e.Graphics.DrawLine(p, 0, Height - 1, Width, Height - 1); };
             reloj.Tick += (s, e) => Refrescar();
+            Disposed += (s, e) => reloj.Dispose();
         }
         void Colocar()
         {

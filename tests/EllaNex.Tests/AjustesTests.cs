@@ -27,6 +27,13 @@ namespace EllaNex.Tests
                 leido.Cargar();
                 Assert.Equal(12, leido.DiasCuarentena);
                 Assert.Equal(a.Protegidas, leido.Protegidas);
+
+                // Si el archivo no se pudo leer (bloqueado por otro programa), no se pisa.
+                string ruta = Path.Combine(Util.CarpetaDatos, "ajustes.txt"), texto = File.ReadAllText(ruta);
+                var sinLeer = new Ajustes();
+                using (new FileStream(ruta, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) sinLeer.Cargar();
+                Assert.False(sinLeer.Guardar());
+                Assert.Equal(texto, File.ReadAllText(ruta));
             }
             finally { a.Protegidas = antes; a.DiasCuarentena = dias; a.Guardar(); }
         }

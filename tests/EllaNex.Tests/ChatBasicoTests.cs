@@ -21,6 +21,10 @@ namespace EllaNex.Tests
             Assert.NotEmpty(r.Herramientas);
             Assert.All(r.Herramientas, id => Assert.NotNull(HerramientasWin.Por(id)));
             Assert.False(string.IsNullOrEmpty(r.Texto));
+            // "restauración" no es la orden de deshacer ("restaura").
+            r = Asistente.Interpretar("crea un punto de restauración");
+            Assert.Null(r.Tarea);
+            Assert.Contains("puntos", r.Herramientas);
         }
 
         [Fact]

@@ -73,6 +73,12 @@ namespace EllaNex.Tests
             Assert.Equal(3, grupo.Count);
             Assert.All(grupo, e => Assert.Equal(e.Ruta != buena, e.Marcado && e.Sugerido));
             Assert.DoesNotContain(p.Elementos, e => e.Ruta == otro || e.Ruta.EndsWith(".bin"));
+            // Marcar por tamaño en la galería no marca un archivo bloqueado.
+            var bloqueado = grupo.Single(e => e.Ruta == copias[0]);
+            bloqueado.Bloqueado = true; bloqueado.Marcado = false;
+            using (var g = new Galeria(p, 800, 600, null)) g.MarcarPorTamano(true);
+            Assert.False(bloqueado.Marcado);
+            bloqueado.Bloqueado = false; bloqueado.Marcado = true;
             foreach (var e in p.Elementos) e.Marcado &= grupo.Contains(e);
             p.Aplicar(null);
             Assert.False(File.Exists(copias[0]) || File.Exists(copias[1]));

@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace EllaNex.Tests
@@ -88,6 +91,33 @@ namespace EllaNex.Tests
                 Assert.Contains(Diagnostico.Informe().Split('\n')[0].Trim(), r);
                 a.Clave = "mala";
                 Assert.Equal("La clave de la IA no es valida. Revisala en Ajustes.", Assert.Throws<Exception>(() => new AgenteIA().Conversar("hola", null, null, null)).Message);
+
+                // Una respuesta cortada en max_tokens con una llamada a herramienta: su resultado
+                // vuelve al modelo en la siguiente petición.
+                var libre = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); libre.Start();
+                int puerto = ((IPEndPoint)libre.LocalEndpoint).Port; libre.Stop();
+                var oyente = new HttpListener(); oyente.Prefixes.Add("http://127.0.0.1:" + puerto + "/"); oyente.Start();
+                string pedido = null;
+                Task.Run(() =>
+                {
+                    foreach (var respuesta in new[] {
+                        "{\"content\":[{\"type\":\"tool_use\",\"id\":\"t1\",\"name\":\"diagnostico_pc\",\"input\":{}}],\"stop_reason\":\"max_tokens\"}",
+                        "{\"content\":[{\"type\":\"text\",\"text\":\"Listo\"}],\"stop_reason\":\"end_turn\"}" })
+                    {
+                        var c = oyente.GetContext();
+                        pedido = new StreamReader(c.Request.InputStream).ReadToEnd();
+                        var b = Encoding.UTF8.GetBytes(respuesta);
+                        c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close();
+                    }
+                });
+                try
+                {
+                    a.Servidor = "http://127.0.0.1:" + puerto + "/v1/messages";
+                    a.Clave = "buena";
+                    Assert.Equal("Listo", new AgenteIA().Conversar("¿qué PC tengo?", null, null, null));
+                    Assert.Contains("\"tool_use_id\":\"t1\"", pedido);
+                }
+                finally { oyente.Close(); }
             }
         }
     }
