@@ -249,7 +249,7 @@ HERRAMIENTAS DE WINDOWS QUE PUEDES SUGERIR (id: nombre - para qué):
             {
                 peticion.Headers["x-api-key"] = cfg.Clave;
                 peticion.Headers["anthropic-version"] = "2023-06-01";
-                peticion.Headers["x-ellanex-version"] = "2.1";
+                peticion.Headers["x-ellanex-version"] = Programa.Version;
             }
             else Licencia.Identificar(peticion);
             try
@@ -295,10 +295,10 @@ HERRAMIENTAS DE WINDOWS QUE PUEDES SUGERIR (id: nombre - para qué):
                     Licencia.AnotarCreditos("0");
                     if (Licencia.Gratis)
                         throw new Exception(Asistente.InvitacionPro("Ya has usado tus "
-                            + 5 + " consultas de prueba a la IA."));
+                            + Ventana.ConsultasPrueba + " consultas de prueba a la IA."));
                     throw new Exception("Has usado las consultas a la IA de este mes. Se recargan cada mes; "
-                        + "si las necesitas ya, en Ajustes tienes " + 150
-                        + " consultas extra por 2,99 €"
+                        + "si las necesitas ya, en Ajustes tienes " + Ventana.PreguntasPaquete
+                        + " consultas extra por " + Ventana.PrecioPaquete
                         + ". Mientras, sigo entendiendo las órdenes básicas (\"limpia el PC\", \"qué ocupa más\"...).");
                 }
                 // With the user's own key, a 401 or 403 points at the key; without it, it points

@@ -94,7 +94,7 @@ namespace EllaNex
                 p.Controls.Add(new Label
                 {
                     Text = (actualizando
-                        ? "Ya tienes EllaNex instalado. Se cambiará por esta versión (2.1); tus ajustes, historial y licencia se conservan."
+                        ? "Ya tienes EllaNex instalado. Se cambiará por esta versión (" + Programa.Version + "); tus ajustes, historial y licencia se conservan."
                         : "EllaNex se instalará solo para tu usuario (no hace falta ser administrador) y tendrás un acceso en el menú Inicio y en el Escritorio.")
                         + "\n\nOcupa unos 0,4 MB: usa las piezas que ya trae Windows.",
                     AutoSize = false, Location = new Point(Estilo.S(80), Estilo.S(64)), Size = new Size(Estilo.S(410), Estilo.S(100)), ForeColor = Estilo.TextoSuave
@@ -182,7 +182,7 @@ namespace EllaNex
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(ClaveRegistro))
                 {
                     k.SetValue("DisplayName", "EllaNex - gestor del PC");
-                    k.SetValue("DisplayVersion", "2.1");
+                    k.SetValue("DisplayVersion", Programa.Version);
                     k.SetValue("Publisher", "EllaNex");
                     k.SetValue("DisplayIcon", ExeInstalado + ",0");
                     k.SetValue("InstallLocation", Carpeta);

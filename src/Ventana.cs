@@ -41,7 +41,7 @@ namespace EllaNex {
   // Lo que va en el pie del lateral: la versión, el plan y cuánto queda.
   string TextoPie() {
    string plan = Licencia.Plan;
-   string t = "Version 2.1   -   " + plan;
+   string t = "Version " + Programa.Version + "   -   " + plan;
    if (plan == "Gratis") t += "\n" + Licencia.Creditos + " consultas IA de prueba";
    else if (plan != "desarrollador") t += "\n" + Licencia.Creditos + " consultas IA";
    // Adds "administrador" on the second line when one exists, otherwise starts a new line for it.
@@ -162,12 +162,12 @@ namespace EllaNex {
     var aj = Ajustes.Instancia;
     // An empty VersionVista is treated as a first run, so the update notice appears only when a
     // different earlier version was recorded.
-    if (aj.VersionVista != "" && aj.VersionVista != "2.1") {
-     Burbuja("EllaNex se ha actualizado a la versión 2.1." + (aj.NotasNuevas != "" ? " Novedades: " + aj.NotasNuevas : "") + " Tus ajustes, tu historial y tu licencia siguen igual.", false, null, true);
+    if (aj.VersionVista != "" && aj.VersionVista != Programa.Version) {
+     Burbuja("EllaNex se ha actualizado a la versión " + Programa.Version + "." + (aj.NotasNuevas != "" ? " Novedades: " + aj.NotasNuevas : "") + " Tus ajustes, tu historial y tu licencia siguen igual.", false, null, true);
      Actualizador.Limpiar();
     }
     // The settings are saved only when they change, so a normal start does not rewrite the file.
-    if (aj.VersionVista != "2.1" || aj.NotasNuevas != "") { aj.VersionVista = "2.1"; aj.NotasNuevas = ""; aj.Guardar(); }
+    if (aj.VersionVista != Programa.Version || aj.NotasNuevas != "") { aj.VersionVista = Programa.Version; aj.NotasNuevas = ""; aj.Guardar(); }
     // The licence refresh and the update check run off the UI thread. A failed check yields null,
     // which HayNueva receives unchanged.
     Task.Run(() => { Licencia.Actualizar(false); return Actualizador.Consultar(); })
@@ -702,7 +702,7 @@ namespace EllaNex {
    }
    // Actualizaciones
    cont.Controls.Add(Estilo.Titulo("Versión", 12));
-   cont.Controls.Add(Estilo.Parrafo("Tienes la versión 2.1. Al abrir EllaNex miro si hay una nueva y te la ofrezco: se instala en un clic y conservas todo.", ancho));
+   cont.Controls.Add(Estilo.Parrafo("Tienes la versión " + Programa.Version + ". Al abrir EllaNex miro si hay una nueva y te la ofrezco: se instala en un clic y conservas todo.", ancho));
    var filaAct = Fila();
    var bAct = Estilo.Boton("Buscar actualizaciones", false, true);
    bAct.Click += delegate { BuscarActualizaciones(bAct); };
@@ -771,7 +771,7 @@ namespace EllaNex {
     filaG.Controls.Add(adm);
    }
    cont.Controls.Add(filaG);
-   cont.Controls.Add(Estilo.Parrafo("EllaNex 2.1  ·  " + c.ServidorEllaNex + "  ·  Tus datos se quedan en tu PC: al servidor solo llegan tu licencia y, si usas la IA, las preguntas que le hagas.", ancho));
+   cont.Controls.Add(Estilo.Parrafo("EllaNex " + Programa.Version + "  ·  " + c.ServidorEllaNex + "  ·  Tus datos se quedan en tu PC: al servidor solo llegan tu licencia y, si usas la IA, las preguntas que le hagas.", ancho));
   }
 
   // ------------------------------------------------- lanzar operación + chat
@@ -1261,7 +1261,7 @@ namespace EllaNex {
     var i = t.Exception == null ? t.Result : null;
     if (i == null) { Decir("No he podido consultar la web de EllaNex ahora mismo. Comprueba la conexión e inténtalo luego.", false); return; }
     if (Actualizador.HayNueva(i)) OfrecerActualizacion(i);
-    else Decir("Tienes la última versión de EllaNex (2.1).", false);
+    else Decir("Tienes la última versión de EllaNex (" + Programa.Version + ").", false);
    }, TaskScheduler.FromCurrentSynchronizationContext());
   }
   void PedirReinicio() {
