@@ -405,9 +405,9 @@ HERRAMIENTAS DE WINDOWS QUE PUEDES SUGERIR (id: nombre - para qué):
                 case "proponer_ordenar_carpeta":
                     // Friendly names such as Descargas are resolved to a real path. A null result
                     // means the folder does not exist, so no proposal is built.
-                    var destruye = Motor.ResolverCarpeta(Txt(e, "carpeta"));
-                    if (destruye == null) return "No existe esa carpeta.";
-                    prop = Motor.Ordenar(destruye);
+                    var carpeta = Motor.ResolverCarpeta(Txt(e, "carpeta"));
+                    if (carpeta == null) return "No existe esa carpeta.";
+                    prop = Motor.Ordenar(carpeta);
                     break;
 
                 case "proponer_crear_carpeta":

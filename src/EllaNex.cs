@@ -352,25 +352,25 @@ namespace EllaNex
             // En modo compacto, solo los discos fijos: los tres más llenos, ordenados por
             // su letra.
             if (compacto) datos = datos.Where(d => !d.Extraible).OrderByDescending(d => 1.0 - (double)d.Libre / d.Total).Take(3).OrderBy(d => d.Raiz).ToList();
-            bool foco = false;
+            bool cambiado = false;
             SuspendLayout();
             // Quita las tarjetas de los discos que ya no están.
             foreach (var raiz in tarjetas.Keys.ToList())
                 if (!datos.Any(d => d.Raiz.Equals(raiz, StringComparison.OrdinalIgnoreCase)))
                 {
-                    Controls.Remove(tarjetas[raiz]); tarjetas[raiz].Dispose(); tarjetas.Remove(raiz); foco = true;
+                    Controls.Remove(tarjetas[raiz]); tarjetas[raiz].Dispose(); tarjetas.Remove(raiz); cambiado = true;
                 }
             foreach (var d in datos)
             {
                 Tarjeta t;
                 // Cards are keyed by root, ignoring case. An existing card is reused so its
                 // animation and baseline carry on between refreshes.
-                if (!tarjetas.TryGetValue(d.Raiz, out t)) { t = new Tarjeta(ancho, compacto); tarjetas[d.Raiz] = t; Controls.Add(t); foco = true; }
+                if (!tarjetas.TryGetValue(d.Raiz, out t)) { t = new Tarjeta(ancho, compacto); tarjetas[d.Raiz] = t; Controls.Add(t); cambiado = true; }
                 t.Poner(d);
             }
             // A full relayout is only forced when cards were added or removed. Plain value updates
             // don't move anything.
-            ResumeLayout(foco);
+            ResumeLayout(cambiado);
         }
         protected override void Dispose(bool disposing)
         {

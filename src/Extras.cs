@@ -168,22 +168,22 @@ namespace EllaNex
             // GDI+ necesita hilo STA
             Thread hilo = new Thread(delegate()
             {
-                for (int i2 = 0; i2 < fotos.Count; i2++)
+                for (int i = 0; i < fotos.Count; i++)
                 {
                     if (cancel != null && cancel()) return;
-                    if (prog != null && i2 % 50 == 0) prog.Report("Mirando tus fotos... " + i2.ToString("N0") + " de " + fotos.Count.ToString("N0"));
-                    Arch f = fotos[i2];
+                    if (prog != null && i % 50 == 0) prog.Report("Mirando tus fotos... " + i.ToString("N0") + " de " + fotos.Count.ToString("N0"));
+                    Arch f = fotos[i];
                     // The cache key includes size and modification ticks, so an edited file gets a
                     // new fingerprint instead of reusing a stale one.
-                    string cla = f.FullName + "|" + f.Length + "|" + f.LastWriteTime.Ticks;
+                    string clave = f.FullName + "|" + f.Length + "|" + f.LastWriteTime.Ticks;
                     Huella h;
-                    if (!cache.TryGetValue(cla, out h)) h = CalcularHuella(f.FullName);
+                    if (!cache.TryGetValue(clave, out h)) h = CalcularHuella(f.FullName);
                     if (h != null)
                     {
-                        huellas[i2] = h;
+                        huellas[i] = h;
                         // Only photos seen in this run go into the new cache. Entries for deleted
                         // or changed files therefore disappear when it is saved.
-                        nuevaCache[cla] = h;
+                        nuevaCache[clave] = h;
                     }
                 }
             });
@@ -199,8 +199,8 @@ namespace EllaNex
             if (prog != null) prog.Report("Comparando fotos...");
             // Agrupar las parecidas: Hamming <= 7 bits de diferencia (<=2 casi idénticas, 3-7 "parecidas")
             List<int> idx = Enumerable.Range(0, fotos.Count)
-                .Where(i2 => huellas[i2] != null && Bits(huellas[i2].H) > 4 && Bits(huellas[i2].H) < 60)  // <=4: todo negro/blanco; >=60: ruido
-                .OrderByDescending(i2 => fotos[i2].Length)   // la más pesada suele ser la buena
+                .Where(i => huellas[i] != null && Bits(huellas[i].H) > 4 && Bits(huellas[i].H) < 60)  // <=4: todo negro/blanco; >=60: ruido
+                .OrderByDescending(i => fotos[i].Length)   // la más pesada suele ser la buena
                 .ToList();
             bool[] usada = new bool[fotos.Count];
             List<ArchivoInfo> sug = new List<ArchivoInfo>();
@@ -394,11 +394,11 @@ namespace EllaNex
                     // acceso en el escritorio a la carpeta de destino: ahí está todo lo pasado
                     try
                     {
-                        string acc2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
+                        string acceso = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
                             "Archivos pasados a " + letraD.TrimEnd(':') + " (EllaNex).url");
                         // An Internet shortcut with a file URI opens the destination folder in
                         // Explorer. The URI escapes spaces in the path.
-                        File.WriteAllText(acc2, "[InternetShortcut]\r\nURL=" + new Uri(raizDestino).AbsoluteUri + "\r\n", Encoding.ASCII);
+                        File.WriteAllText(acceso, "[InternetShortcut]\r\nURL=" + new Uri(raizDestino).AbsoluteUri + "\r\n", Encoding.ASCII);
                     }
                     catch { }
                 }

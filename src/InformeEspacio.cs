@@ -229,7 +229,7 @@ namespace EllaNex
                 fila.Controls.Add(l1); fila.Controls.Add(l2); fila.Controls.Add(lt); fila.Controls.Add(barra);
                 string ruta = c.Ruta;
                 string desglose = string.Join("\n", Enumerable.Range(0, c.PorTipo.Length).Where(i => c.PorTipo[i] > 0).OrderByDescending(i => c.PorTipo[i]).Select(i => InformeEspacio.Tipos[i] + ": " + Util.Tamano(c.PorTipo[i])));
-                foreach (Control fijo in new Control[] { fila, l1, l2, lt, barra }) { fijo.Click += (s, e) => Util.AbrirEnExplorador(ruta); tip.SetToolTip(fijo, ruta + "\n" + desglose + "\nClic: abrir la carpeta"); }
+                foreach (Control control in new Control[] { fila, l1, l2, lt, barra }) { control.Click += (s, e) => Util.AbrirEnExplorador(ruta); tip.SetToolTip(control, ruta + "\n" + desglose + "\nClic: abrir la carpeta"); }
                 cuerpo.Controls.Add(fila);
             }
         }
@@ -270,7 +270,7 @@ namespace EllaNex
                 string ruta = a.Ruta;
                 // The handlers go on every child, because clicks on a label or icon do not reach
                 // the parent panel.
-                foreach (Control fijo in new Control[] { fila, icono, l1, l2, lt, lf }) { fijo.Click += (s, e) => Util.AbrirEnExplorador(ruta); fijo.DoubleClick += (s, e) => Galeria.Abrir(ruta); tip.SetToolTip(fijo, ruta + "\nClic: verlo en su carpeta.  Doble clic: abrirlo."); }
+                foreach (Control control in new Control[] { fila, icono, l1, l2, lt, lf }) { control.Click += (s, e) => Util.AbrirEnExplorador(ruta); control.DoubleClick += (s, e) => Galeria.Abrir(ruta); tip.SetToolTip(control, ruta + "\nClic: verlo en su carpeta.  Doble clic: abrirlo."); }
                 cuerpo.Controls.Add(fila);
             }
         }

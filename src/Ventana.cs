@@ -218,10 +218,10 @@ namespace EllaNex {
     Text = TextoPie(),
     TextAlign = ContentAlignment.MiddleLeft };
    // Panel autoajustable (evita el layout Dock dentro de Dock).
-   var cuando = new Panel { Dock = DockStyle.Bottom, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
+   var discos = new Panel { Dock = DockStyle.Bottom, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
     BackColor = Estilo.Lateral, Padding = new Padding(Estilo.S(18), Estilo.S(6), Estilo.S(18), 0) };
-   cuando.Controls.Add(new PanelDiscos(Estilo.S(220) - Estilo.S(36), true) { Location = new Point(Estilo.S(18), Estilo.S(6)) });
-   lateral.Controls.Add(lista); lateral.Controls.Add(cuando); lateral.Controls.Add(pie); lateral.Controls.Add(marca);
+   discos.Controls.Add(new PanelDiscos(Estilo.S(220) - Estilo.S(36), true) { Location = new Point(Estilo.S(18), Estilo.S(6)) });
+   lateral.Controls.Add(lista); lateral.Controls.Add(discos); lateral.Controls.Add(pie); lateral.Controls.Add(marca);
    Controls.Add(lateral);
   }
 
@@ -296,11 +296,11 @@ namespace EllaNex {
     case "Espacio":
      cont.Controls.Add(Estilo.Titulo("Qué ocupa más", 18));
      cont.Controls.Add(Estilo.Parrafo("Mide tus discos y te enseña las carpetas y archivos mas pesados. Solo mira: no cambia nada.", ancho));
-     var f2 = Fila();
+     var filaEspacio = Fila();
      var bots = new List<Button>();
      var bDisco = Estilo.Opcion("Qué ocupa más", bots, delegate { Lanzar(cont, ancho, "Midiendo...", (p, c) => Motor.Espacio(p, c)); });
      var bCrece = Estilo.Opcion("Qué ha crecido últimamente", bots, delegate { Lanzar(cont, ancho, "Midiendo tus carpetas...", (p, c) => Extras.QueHaCrecido(p, c)); });
-     f2.Controls.Add(bDisco); f2.Controls.Add(bCrece); cont.Controls.Add(f2);
+     filaEspacio.Controls.Add(bDisco); filaEspacio.Controls.Add(bCrece); cont.Controls.Add(filaEspacio);
      Estilo.Activar(mostrar != null && mostrar.Titulo.StartsWith("Qué ha crecido") ? bCrece : bDisco, bots);
      if (mostrar == null && !Recuperar(pagina, cont, ancho)) Lanzar(cont, ancho, "Midiendo...", (p, c) => Motor.Espacio(p, c));
      break;
@@ -485,9 +485,9 @@ namespace EllaNex {
    }
    cont.Controls.Add(new PanelDiscos(ancho, false));      // el gráfico ocupa todo el ancho disponible
 
-   int daysQ;
-   long bytesQ = Historial.TamanoCuarentena(out daysQ);
-   if (bytesQ > 0) cont.Controls.Add(Estilo.Parrafo("En cuarentena: " + Util.Tamano(bytesQ) + " (se borra solo a los " + Ajustes.Instancia.DiasCuarentena + " días; lo puedes recuperar o vaciar en Historial)."
+   int lotes;
+   long enCuarentena = Historial.TamanoCuarentena(out lotes);
+   if (enCuarentena > 0) cont.Controls.Add(Estilo.Parrafo("En cuarentena: " + Util.Tamano(enCuarentena) + " (se borra solo a los " + Ajustes.Instancia.DiasCuarentena + " días; lo puedes recuperar o vaciar en Historial)."
     , ancho));
    var fila = Fila();
    var limpiar = Estilo.Boton("Limpieza rápida", true, true);
@@ -569,8 +569,8 @@ namespace EllaNex {
 
   void PaginaHistorial(FlowLayoutPanel cont, int ancho) {
    cont.Controls.Add(Estilo.Titulo("Historial", 18));
-   int days;
-   long q = Historial.TamanoCuarentena(out days);
+   int lotes;
+   long q = Historial.TamanoCuarentena(out lotes);
    cont.Controls.Add(Estilo.Parrafo("Todo lo que ha hecho EllaNex. Lo que fue a cuarentena, se movió o se creó se puede deshacer. En cuarentena ahora: " + Util.Tamano(q) + ".", ancho));
    var lv = new ListView { View = View.Details, FullRowSelect = true, Width = ancho, Height = Estilo.S(360), Font = Estilo.F(10), BorderStyle = BorderStyle.None, HeaderStyle = ColumnHeaderStyle.Nonclickable };
    lv.Columns.Add("Fecha", Estilo.S(120));
@@ -698,7 +698,7 @@ namespace EllaNex {
      if (MessageBox.Show(this, "EllaNex pasará a la versión gratuita en este PC (la clave sigue siendo tuya para usarla en otro). Para liberar la plaza de este equipo escríbenos desde la web.\n\n¿Continuar?", "EllaNex", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
      Licencia.QuitarDeEsteEquipo(); ActualizarPie(); Ir("Ajustes");
     };
-    var fila2 = Fila(); fila2.Controls.Add(quitar); cont.Controls.Add(fila2);
+    var filaQuitar = Fila(); filaQuitar.Controls.Add(quitar); cont.Controls.Add(filaQuitar);
    }
    // Actualizaciones
    cont.Controls.Add(Estilo.Titulo("Versión", 12));
@@ -751,7 +751,7 @@ namespace EllaNex {
     bool guardado = c.Guardar();
     // The background check is installed or removed only for an installed copy or in development
     // mode, off the UI thread. Errors are ignored so saving always completes.
-    if (Instalador.EsInstalado || Licencia.Desarrollo) { var exe0 = Application.ExecutablePath; var on = c.Vigilante; Task.Run(delegate { try { if (on) Vigilante.Asegurar(exe0); else Vigilante.Quitar(); } catch { } }); }
+    if (Instalador.EsInstalado || Licencia.Desarrollo) { var exe = Application.ExecutablePath; var on = c.Vigilante; Task.Run(delegate { try { if (on) Vigilante.Asegurar(exe); else Vigilante.Quitar(); } catch { } }); }
     ia.Reiniciar();
     ActualizarPie();
     Decir(guardado ? "Ajustes guardados." : "No he podido guardar los ajustes. Prueba otra vez en un momento.", false);
@@ -1090,7 +1090,7 @@ namespace EllaNex {
    mensajes = new PanelChat { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown,
     WrapContents = false, AutoScroll = true, Padding = new Padding(Estilo.S(14), Estilo.S(10), Estilo.S(8), Estilo.S(10)), BackColor = Color.White };
 
-   var pie2 = new Panel { Dock = DockStyle.Bottom, Height = Estilo.S(140), BackColor = Color.White, Padding = new Padding(Estilo.S(14), Estilo.S(6), Estilo.S(14), Estilo.S(10)) };
+   var pieChat = new Panel { Dock = DockStyle.Bottom, Height = Estilo.S(140), BackColor = Color.White, Padding = new Padding(Estilo.S(14), Estilo.S(6), Estilo.S(14), Estilo.S(10)) };
 
    var sugerencias = new FlowLayoutPanel { Dock = DockStyle.Top, Height = Estilo.S(64), WrapContents = true, BackColor = Color.White };
    foreach (var sug in new[] { "Limpia el PC", "Qué ocupa más", "Ordena Descargas", "Deshaz" }) {
@@ -1123,11 +1123,11 @@ namespace EllaNex {
    enlaceCancelar.LinkClicked += delegate { cancelar = true; estado.Text = "Cancelando..."; enlaceCancelar.Visible = false; };
    abajo.Controls.Add(estado); abajo.Controls.Add(enlaceCancelar);
 
-   pie2.Controls.Add(lineaEntrada);
-   pie2.Controls.Add(sugerencias);
-   pie2.Controls.Add(abajo);
+   pieChat.Controls.Add(lineaEntrada);
+   pieChat.Controls.Add(sugerencias);
+   pieChat.Controls.Add(abajo);
 
-   chat.Controls.Add(mensajes); chat.Controls.Add(pie2); chat.Controls.Add(cab);
+   chat.Controls.Add(mensajes); chat.Controls.Add(pieChat); chat.Controls.Add(cab);
    var borde = new Panel { Dock = DockStyle.Right, Width = Estilo.S(1), BackColor = Estilo.Borde };
    Controls.Add(chat); Controls.Add(borde);
 

@@ -134,8 +134,8 @@ namespace EllaNex
                     double vivo = Math.Max(0, mostrado - (ahora - cuandoMostrado).TotalSeconds);
                     if (sinProcesar < 0) return Redondear(vivo);
                     // Solo se le cambia de cifra si el recálculo difiere de verdad, y como mucho cada 5 segundos.
-                    bool dificieraMucho = Math.Abs(sinProcesar - vivo) > Math.Max(5, vivo * 0.25);
-                    if (dificieraMucho && (ahora - cuandoMostrado).TotalSeconds >= 5) { mostrado = sinProcesar; cuandoMostrado = ahora; vivo = sinProcesar; }
+                    bool difiereMucho = Math.Abs(sinProcesar - vivo) > Math.Max(5, vivo * 0.25);
+                    if (difiereMucho && (ahora - cuandoMostrado).TotalSeconds >= 5) { mostrado = sinProcesar; cuandoMostrado = ahora; vivo = sinProcesar; }
                     return Redondear(vivo);
                 }
             }
@@ -258,7 +258,7 @@ namespace EllaNex
             double f = Progreso.Fraccion, rest = Progreso.Restante;
             // Sin total conocido pero con tiempo restante, la barra avanza según el tiempo y no llega sola al final.
             if (f < 0 && rest >= 0 && Progreso.Total == 0)
-            { double sev = Progreso.Transcurrido.TotalSeconds; barra.Fraccion = Math.Min(0.97, sev / Math.Max(1, sev + rest)); }
+            { double transcurrido = Progreso.Transcurrido.TotalSeconds; barra.Fraccion = Math.Min(0.97, transcurrido / Math.Max(1, transcurrido + rest)); }
             else barra.Fraccion = f;
             var trozos = new List<string>();
             if (f >= 0)
