@@ -293,7 +293,7 @@ namespace EllaNex
                 // order.
                 if (saludo.Length >= t.Length)
                 {
-                    r.Texto = "Hola. " + Asistente.Ayuda;
+                    r.Texto = "Hola. " + Ayuda;
                     return r;
                 }
                 t = t.Substring(saludo.Length).Trim();

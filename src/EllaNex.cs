@@ -40,7 +40,6 @@ namespace EllaNex
         public static List<string> ProgramasDeInicio()
         {
             var lista = new List<string>();
-            Win32.RegistryKey k;
             foreach (var raiz in new[] { Win32.Registry.CurrentUser, Win32.Registry.LocalMachine })
             {
                 foreach (var ruta in new[]
@@ -51,7 +50,7 @@ namespace EllaNex
                 {
                     try
                     {
-                        using (k = raiz.OpenSubKey(ruta))
+                        using (var k = raiz.OpenSubKey(ruta))
                         {
                             if (k != null)
                             {

@@ -271,9 +271,9 @@ namespace EllaNex
         {
             Propuesta p = new Propuesta { Titulo = "Pasar archivos a otro disco" };
             string sis = Util.SistemaUnidad;
-            List<System.IO.DriveInfo> uds = Util.Unidades();
-            System.IO.DriveInfo sistema = uds.FirstOrDefault(u => u.RootDirectory.FullName.Equals(sis, StringComparison.OrdinalIgnoreCase));
-            List<System.IO.DriveInfo> otros = uds.Where(u => !u.RootDirectory.FullName.Equals(sis, StringComparison.OrdinalIgnoreCase)
+            List<DriveInfo> uds = Util.Unidades();
+            DriveInfo sistema = uds.FirstOrDefault(u => u.RootDirectory.FullName.Equals(sis, StringComparison.OrdinalIgnoreCase));
+            List<DriveInfo> otros = uds.Where(u => !u.RootDirectory.FullName.Equals(sis, StringComparison.OrdinalIgnoreCase)
                                                         && u.AvailableFreeSpace > 8L * GB).OrderByDescending(u => u.AvailableFreeSpace).ToList();
             string letra = sis.TrimEnd('\\');
             if (sistema == null) { p.SoloInforme = true; p.Explicacion = "No encuentro el disco del sistema."; return p; }
@@ -285,7 +285,7 @@ namespace EllaNex
                     : "Tus otros discos tienen menos de 8 GB libres: no merece la pena pasarles archivos.";
                 return p;
             }
-            System.IO.DriveInfo destino = otros[0];
+            DriveInfo destino = otros[0];
             double pct = (double)sistema.AvailableFreeSpace / sistema.TotalSize;
             // si el sistema está bien de espacio, esta propuesta no pinta (si no hay nada: solo informe)
             long posible = (long)(sistema.TotalSize * 0.25) - sistema.AvailableFreeSpace;   // intento dejar libre al menos un 25 % de la unidad
@@ -367,7 +367,7 @@ namespace EllaNex
                     {
                         if (pr != null) pr.Report("Pasando " + Path.GetFileName(a.Ruta) + "...");
                         // por si el disco se llenó a mitad de una mudanza enorme: guardo 2 GB y me salto el archivo
-                        if (new System.IO.DriveInfo(letraD).AvailableFreeSpace < a.Bytes + 2L * GB) { fallos++; continue; }
+                        if (new DriveInfo(letraD).AvailableFreeSpace < a.Bytes + 2L * GB) { fallos++; continue; }
                         // A free name is chosen so an existing file at the destination is never
                         // overwritten.
                         string dest = Util.NombreLibre(destinos[a.Ruta]);
@@ -468,7 +468,7 @@ namespace EllaNex
         public static Foto TomarFoto(IProgress<string> prog, Func<bool> cancel)
         {
             Foto foto = new Foto { Fecha = DateTime.Now };
-            foreach (System.IO.DriveInfo u in Util.Unidades())
+            foreach (DriveInfo u in Util.Unidades())
                 foto.Libre[u.RootDirectory.FullName.TrimEnd('\\')] = u.AvailableFreeSpace;
             List<string> medir = new List<string>();
             string perfil = Util.Perfil;
@@ -494,7 +494,7 @@ namespace EllaNex
             anadir(Path.Combine(perfil, "AppData\\Local"));
             anadir(Path.Combine(perfil, "AppData\\Roaming"));
             string sis = Util.SistemaUnidad;
-            foreach (System.IO.DriveInfo u in Util.Unidades())
+            foreach (DriveInfo u in Util.Unidades())
                 if (!u.RootDirectory.FullName.Equals(sis, StringComparison.OrdinalIgnoreCase))
                     anadir(u.RootDirectory.FullName);
             int n = 0;
@@ -836,7 +836,7 @@ namespace EllaNex
                                 if (nombre == "" || k.GetValue("UninstallString") == null) continue;
                                 // System components and entries that point to a parent key, such
                                 // as updates, are not shown as separate programs.
-                                if (Convert.ToInt32(k.GetValue("SystemComponent") ?? (object)0) == 1 || k.GetValue("ParentKeyName") != null) continue;
+                                if (Convert.ToInt32(k.GetValue("SystemComponent") ?? 0) == 1 || k.GetValue("ParentKeyName") != null) continue;
                                 string nl = nombre.ToLowerInvariant();
                                 if (NoTocar.Any(x => nl.Contains(x))) continue;
                                 // The same program can be listed in both the 64-bit and 32-bit
@@ -859,7 +859,7 @@ namespace EllaNex
                                 if (carpeta == "" || !Directory.Exists(carpeta) || Util.EsRaizDeUnidad(carpeta)) continue;
                                 ProgInst pi = new ProgInst { Nombre = nombre, Carpeta = carpeta.TrimEnd('\\') };
                                 // EstimatedSize is stored in KB.
-                                pi.Bytes = Convert.ToInt64(k.GetValue("EstimatedSize") ?? (object)0) * 1024;
+                                pi.Bytes = Convert.ToInt64(k.GetValue("EstimatedSize") ?? 0) * 1024;
                                 string fecha = k.GetValue("InstallDate") as string ?? "";
                                 DateTime inst;
                                 if (!DateTime.TryParseExact(fecha, "yyyyMMdd", null, System.Globalization.DateTimeStyles.None, out inst))

@@ -477,35 +477,31 @@ namespace EllaNex {
     void Cargar() {
       int lado = Estilo.S(256);
       while (!IsDisposed) {
-        Action pintar = null;
-        {
-          Image img;
-          Tuple<string, PictureBox> t = null;
-          lock (pendientes) { if (pendientes.Count > 0) t = pendientes.Dequeue(); }
-          if (t == null) { hayTrabajo.WaitOne(2000); continue; }
-          // A Reconstruir can dispose a PictureBox while its request is still queued, so a
-          // disposed target is dropped before any thumbnail work is done.
-          if (t.Item2.IsDisposed) continue;
-          // The cache is read and written under its own lock, because Ficha reads it on the UI
-          // thread and Dispose empties it.
-          lock (cache) cache.TryGetValue(t.Item1, out img);
-          if (img == null) {
-            img = Miniatura(t.Item1, lado);
-            // A file with no thumbnail and no icon is not cached, so it is tried again every time
-            // its card is rebuilt.
-            if (img == null) continue;
-            lock (cache) cache[t.Item1] = img;
-          }
-          try {
-            // BeginInvoke throws once the handle is gone, so the loop ends here instead of posting
-            // to a dead window.
-            if (!IsHandleCreated || IsDisposed) break;
-            // The closure checks IsDisposed again because the card may be removed between posting
-            // and running.
-            pintar = () => { if (!t.Item2.IsDisposed) t.Item2.Image = img; };
-            BeginInvoke(pintar);
-          } catch { break; }
+        Image img;
+        Tuple<string, PictureBox> t = null;
+        lock (pendientes) { if (pendientes.Count > 0) t = pendientes.Dequeue(); }
+        if (t == null) { hayTrabajo.WaitOne(2000); continue; }
+        // A Reconstruir can dispose a PictureBox while its request is still queued, so a
+        // disposed target is dropped before any thumbnail work is done.
+        if (t.Item2.IsDisposed) continue;
+        // The cache is read and written under its own lock, because Ficha reads it on the UI
+        // thread and Dispose empties it.
+        lock (cache) cache.TryGetValue(t.Item1, out img);
+        if (img == null) {
+          img = Miniatura(t.Item1, lado);
+          // A file with no thumbnail and no icon is not cached, so it is tried again every time
+          // its card is rebuilt.
+          if (img == null) continue;
+          lock (cache) cache[t.Item1] = img;
         }
+        try {
+          // BeginInvoke throws once the handle is gone, so the loop ends here instead of posting
+          // to a dead window.
+          if (!IsHandleCreated || IsDisposed) break;
+          // The closure checks IsDisposed again because the card may be removed between posting
+          // and running.
+          BeginInvoke((Action)(() => { if (!t.Item2.IsDisposed) t.Item2.Image = img; }));
+        } catch { break; }
       }
     }
 

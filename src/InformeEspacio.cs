@@ -11,7 +11,7 @@ namespace EllaNex
     public class InformeEspacio {
         // los tipos que enseñamos, cada uno con su color
         public static readonly string[] Tipos = { "Vídeos", "Fotos", "Música", "Documentos", "Comprimidos", "Programas", "Otros" };
-        public static readonly System.Drawing.Color[] Colores = { System.Drawing.Color.FromArgb(27, 95, 168), System.Drawing.Color.FromArgb(30, 158, 98), System.Drawing.Color.FromArgb(142, 84, 196), System.Drawing.Color.FromArgb(232, 150, 30), System.Drawing.Color.FromArgb(200, 80, 120), System.Drawing.Color.FromArgb(90, 110, 135), System.Drawing.Color.FromArgb(175, 185, 200) };
+        public static readonly Color[] Colores = { Color.FromArgb(27, 95, 168), Color.FromArgb(30, 158, 98), Color.FromArgb(142, 84, 196), Color.FromArgb(232, 150, 30), Color.FromArgb(200, 80, 120), Color.FromArgb(90, 110, 135), Color.FromArgb(175, 185, 200) };
 
         /// <summary>
         /// Bytes per type, indexed like Tipos and Colores; the three arrays must stay the same
@@ -73,7 +73,7 @@ namespace EllaNex
             this.ancho = ancho;
             AutoSize = true; FlowDirection = FlowDirection.TopDown; WrapContents = false; Margin = new Padding(0);
 
-            Controls.Add(new System.Windows.Forms.Label { Text = "En qué se te va el espacio", Font = Estilo.F(11f, FontStyle.Bold), ForeColor = Estilo.Texto, AutoSize = true, Margin = new Padding(0, Estilo.S(4), 0, Estilo.S(6)) });
+            Controls.Add(new Label { Text = "En qué se te va el espacio", Font = Estilo.F(11f, FontStyle.Bold), ForeColor = Estilo.Texto, AutoSize = true, Margin = new Padding(0, Estilo.S(4), 0, Estilo.S(6)) });
 
             // franja con la mezcla total, proporcional, con el % dentro
             var barra = new Panel { Width = ancho, Height = Estilo.S(26), Margin = new Padding(0, 0, 0, Estilo.S(8)) };
@@ -133,7 +133,7 @@ namespace EllaNex
             Pintar();
         }
 
-        private static System.Windows.Forms.Label Etiqueta(string t) { return new System.Windows.Forms.Label { Text = t, AutoSize = true, Font = Estilo.F(9.5f), ForeColor = Estilo.TextoSuave, Margin = new Padding(0, Estilo.S(8), Estilo.S(6), 0) }; }
+        private static Label Etiqueta(string t) { return new Label { Text = t, AutoSize = true, Font = Estilo.F(9.5f), ForeColor = Estilo.TextoSuave, Margin = new Padding(0, Estilo.S(8), Estilo.S(6), 0) }; }
 
         private static Bitmap Cuadradito(Color c) {
             int t = Estilo.S(11);
@@ -164,7 +164,7 @@ namespace EllaNex
                 // The label is only tried on slices wider than 60 px, and only drawn if the
                 // measured text fits with a margin, so narrow slices stay unlabeled.
                 if (conTexto && w > 60) {
-                    string texto = InformeEspacio.Tipos[i] + " " + (int)Math.Round((100.0 * por[i] / total)) + " %";
+                    string texto = InformeEspacio.Tipos[i] + " " + (int)Math.Round(100.0 * por[i] / total) + " %";
                     var medida = g.MeasureString(texto, Estilo.F(8.5f, FontStyle.Bold));
                     if (medida.Width < w - 6) g.DrawString(texto, Estilo.F(8.5f, FontStyle.Bold), Brushes.White, x + 5, r.Y + (r.Height - medida.Height) / 2);
                 }
@@ -215,9 +215,9 @@ namespace EllaNex
                 var fila = new Panel { Width = ancho, Height = Estilo.S(54), BackColor = Color.White, Margin = new Padding(0, 0, 0, Estilo.S(4)), Cursor = Cursors.Hand };
                 var nombre = Path.GetFileName(c.Ruta.TrimEnd('\\'));
                 if (string.IsNullOrEmpty(nombre)) nombre = c.Ruta;
-                var l1 = new System.Windows.Forms.Label { Text = nombre + (c.Protegida ? "   (protegida: no la toco)" : ""), Font = Estilo.F(10f, FontStyle.Bold), ForeColor = Estilo.Texto, AutoEllipsis = true, Location = new Point(Estilo.S(10), Estilo.S(6)), Size = new Size(ancho - Estilo.S(130), Estilo.S(19)) };
-                var l2 = new System.Windows.Forms.Label { Text = Galeria.Corta(c.Ruta), Font = Estilo.F(8.5f), ForeColor = Estilo.TextoSuave, AutoEllipsis = true, Location = new Point(Estilo.S(10), Estilo.S(25)), Size = new Size(ancho - Estilo.S(130), Estilo.S(16)) };
-                var lt = new System.Windows.Forms.Label { Text = Util.Tamano(tam), Font = Estilo.F(10.5f, FontStyle.Bold), ForeColor = Estilo.Texto, TextAlign = ContentAlignment.MiddleRight, Location = new Point(ancho - Estilo.S(115), Estilo.S(6)), Size = new Size(Estilo.S(105), Estilo.S(20)) };
+                var l1 = new Label { Text = nombre + (c.Protegida ? "   (protegida: no la toco)" : ""), Font = Estilo.F(10f, FontStyle.Bold), ForeColor = Estilo.Texto, AutoEllipsis = true, Location = new Point(Estilo.S(10), Estilo.S(6)), Size = new Size(ancho - Estilo.S(130), Estilo.S(19)) };
+                var l2 = new Label { Text = Galeria.Corta(c.Ruta), Font = Estilo.F(8.5f), ForeColor = Estilo.TextoSuave, AutoEllipsis = true, Location = new Point(Estilo.S(10), Estilo.S(25)), Size = new Size(ancho - Estilo.S(130), Estilo.S(16)) };
+                var lt = new Label { Text = Util.Tamano(tam), Font = Estilo.F(10.5f, FontStyle.Bold), ForeColor = Estilo.Texto, TextAlign = ContentAlignment.MiddleRight, Location = new Point(ancho - Estilo.S(115), Estilo.S(6)), Size = new Size(Estilo.S(105), Estilo.S(20)) };
                 // Bar length is relative to the largest folder shown, not to the disk: with max 10
                 // GB, a 2.5 GB folder gets a quarter of the usable width. The floor of S(4) keeps
                 // tiny folders visible.
@@ -261,11 +261,11 @@ namespace EllaNex
                 // The icon lookup can fail, for example if the file is missing or access is
                 // denied; the row is then shown without an icon.
                 try { using (var ico = Icon.ExtractAssociatedIcon(a.Ruta)) if (ico != null) icono.Image = ico.ToBitmap(); } catch { }
-                var l1 = new System.Windows.Forms.Label { Text = Path.GetFileName(a.Ruta), Font = Estilo.F(9.5f, FontStyle.Bold), ForeColor = Estilo.Texto, AutoEllipsis = true, Location = new Point(Estilo.S(52), Estilo.S(5)), Size = new Size(ancho - Estilo.S(250), Estilo.S(19)) };
-                var l2 = new System.Windows.Forms.Label { Text = Galeria.Corta(Path.GetDirectoryName(a.Ruta) ?? ""), Font = Estilo.F(8.5f), ForeColor = Estilo.TextoSuave, AutoEllipsis = true, Location = new Point(Estilo.S(52), Estilo.S(24)), Size = new Size(ancho - Estilo.S(250), Estilo.S(16)) };
-                var lt = new System.Windows.Forms.Label { Text = Util.Tamano(a.Bytes), Font = Estilo.F(10f, FontStyle.Bold), ForeColor = Estilo.Texto, TextAlign = ContentAlignment.MiddleRight, Location = new Point(ancho - Estilo.S(190), Estilo.S(5)), Size = new Size(Estilo.S(180), Estilo.S(19)) };
+                var l1 = new Label { Text = Path.GetFileName(a.Ruta), Font = Estilo.F(9.5f, FontStyle.Bold), ForeColor = Estilo.Texto, AutoEllipsis = true, Location = new Point(Estilo.S(52), Estilo.S(5)), Size = new Size(ancho - Estilo.S(250), Estilo.S(19)) };
+                var l2 = new Label { Text = Galeria.Corta(Path.GetDirectoryName(a.Ruta) ?? ""), Font = Estilo.F(8.5f), ForeColor = Estilo.TextoSuave, AutoEllipsis = true, Location = new Point(Estilo.S(52), Estilo.S(24)), Size = new Size(ancho - Estilo.S(250), Estilo.S(16)) };
+                var lt = new Label { Text = Util.Tamano(a.Bytes), Font = Estilo.F(10f, FontStyle.Bold), ForeColor = Estilo.Texto, TextAlign = ContentAlignment.MiddleRight, Location = new Point(ancho - Estilo.S(190), Estilo.S(5)), Size = new Size(Estilo.S(180), Estilo.S(19)) };
                 // DateTime.MinValue means no date is known, so only the type is shown.
-                var lf = new System.Windows.Forms.Label { Text = InformeEspacio.Tipos[ti] + (a.Fecha > DateTime.MinValue ? "  ·  " + a.Fecha.ToString("dd/MM/yyyy") : ""), Font = Estilo.F(8.5f), ForeColor = Estilo.TextoSuave, TextAlign = ContentAlignment.MiddleRight, Location = new Point(ancho - Estilo.S(190), Estilo.S(24)), Size = new Size(Estilo.S(180), Estilo.S(16)) };
+                var lf = new Label { Text = InformeEspacio.Tipos[ti] + (a.Fecha > DateTime.MinValue ? "  ·  " + a.Fecha.ToString("dd/MM/yyyy") : ""), Font = Estilo.F(8.5f), ForeColor = Estilo.TextoSuave, TextAlign = ContentAlignment.MiddleRight, Location = new Point(ancho - Estilo.S(190), Estilo.S(24)), Size = new Size(Estilo.S(180), Estilo.S(16)) };
                 fila.Controls.Add(tira); fila.Controls.Add(icono); fila.Controls.Add(l1); fila.Controls.Add(l2); fila.Controls.Add(lt); fila.Controls.Add(lf);
                 string ruta = a.Ruta;
                 // The handlers go on every child, because clicks on a label or icon do not reach

@@ -977,12 +977,11 @@ namespace EllaNex {
     fila.Margin = new Padding(0, Estilo.S(12), 0, 0);
     ap = Estilo.Boton(p.Verbo, true, true);
     var no = Estilo.Boton("Ahora no", false, true);
-    var g = gal;   // las marcas viven en la galería
     // A proposal with selectable items refuses to apply when nothing unblocked is marked, instead
     // of running an empty action.
     ap.Click += delegate { if (p.Elementos != null && p.Elementos.Count > 0 && !p.Elementos.Any(x => x.Marcado && !x.Bloqueado)) { Decir("No has marcado nada, así que no hay nada que hacer.", false); return; }
      // ¿Ha marcado grupos enteros? Avisa, porque se queda sin ninguna copia.
-     int enteros = g != null ? g.GruposEnteros() : 0;
+     int enteros = gal != null ? gal.GruposEnteros() : 0;
      // When every copy in a duplicate group is marked, no copy would be left, so this asks first.
      // Only an explicit Yes continues.
      if (enteros > 0 && MessageBox.Show(this, "En " + enteros + (enteros == 1 ? " grupo" : " grupos") + " has marcado todas las copias, así que no quedaría ninguna.\n\nSeguirían en la cuarentena " + Ajustes.Instancia.DiasCuarentena + " días por si te equivocas. ¿Seguir?",
@@ -1097,8 +1096,7 @@ namespace EllaNex {
     var b = new BotonPlano(false) { Text = sug, AutoSize = true, FlatStyle = FlatStyle.Flat, Font = Estilo.F(8.5f), ForeColor = Estilo.Azul,
      BackColor = Estilo.Suave, Cursor = Cursors.Hand, Margin = new Padding(0, 0, Estilo.S(6), Estilo.S(6)), UseVisualStyleBackColor = false };
     b.FlatAppearance.BorderSize = 0;
-    var texto = sug;
-    b.Click += delegate { Enviar(texto); };
+    b.Click += delegate { Enviar(sug); };
     sugerencias.Controls.Add(b);
    }
 
@@ -1190,9 +1188,8 @@ namespace EllaNex {
     Margin = new Padding(0, Estilo.S(2), 0, Estilo.S(2)) });
   }
   Button BotonHerramienta(HerramientaWin h) {
-   var i = h;
-   return BotonChat("Abrir " + i.Nombre, Estilo.Azul, delegate {
-    string r = HerramientasWin.Abrir(i.Id);
+   return BotonChat("Abrir " + h.Nombre, Estilo.Azul, delegate {
+    string r = HerramientasWin.Abrir(h.Id);
     if (r.StartsWith("No")) Decir(r, false);
    });
   }

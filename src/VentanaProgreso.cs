@@ -294,7 +294,6 @@ namespace EllaNex
             // The band travels across a width of Width plus one third, so it fully leaves the
             // right edge before starting again at the left.
             anim.Tick += (s, e) => { fase = (fase + Estilo.S(6)) % Math.Max(1, Width + Width / 3); Invalidate(); };
-            Disposed += (s, e) => anim.Dispose();
         }
         public double Fraccion
         {
