@@ -12,7 +12,7 @@ using Microsoft.Win32;
 
 namespace EllaNex
 {
-    // ----------------- Cosas nuevas: huella de la foto, casi iguales, espacio, mudanza -----------------
+    // ----------------- Huella de la foto, casi iguales, espacio, mudanza -----------------
     public static class Extras
     {
         const long GB = 1073741824L;

@@ -38,7 +38,7 @@ namespace EllaNex.Tests
         [Fact]
         public void FotosCasiIgualesMarcaLaCopiaMasLigera()
         {
-            string d = MotorParte1Tests.Nueva(Path.Combine(Util.Perfil, "Pictures", "Parecidas"));
+            string d = MotorArchivosTests.Nueva(Path.Combine(Util.Perfil, "Pictures", "Parecidas"));
             string buena = Path.Combine(d, "playa.jpg"), ligera = Path.Combine(d, "playa (WhatsApp).jpg"), otra = Path.Combine(d, "monte.jpg");
             Foto(buena, false, 800, 95); Foto(ligera, false, 640, 60); Foto(otra, true, 800, 95);
             try
@@ -57,7 +57,7 @@ namespace EllaNex.Tests
         public void ProgramasQueNoUsasListaLoViejoConSuTamanoYNoLoReciente()
         {
             const string desinst = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
-            string vieja = MotorParte1Tests.Nueva(Path.Combine(Util.Perfil, "Programas", "Editor Antiguo")), nueva = MotorParte1Tests.Nueva(Path.Combine(Util.Perfil, "Programas", "Agenda Nueva"));
+            string vieja = MotorArchivosTests.Nueva(Path.Combine(Util.Perfil, "Programas", "Editor Antiguo")), nueva = MotorArchivosTests.Nueva(Path.Combine(Util.Perfil, "Programas", "Agenda Nueva"));
             File.WriteAllBytes(Path.Combine(vieja, "editor.dat"), new byte[300000]);
             Action<string, string, DateTime> entrada = (nombre, carpeta, fecha) =>
             {
@@ -87,7 +87,7 @@ namespace EllaNex.Tests
         public void QueHaCrecidoApuntaLaPrimeraVezYLuegoNombraLaCarpeta()
         {
             File.Delete(Crecimiento);
-            string d = MotorParte1Tests.Nueva(Path.Combine(Util.Perfil, "Crece"));
+            string d = MotorArchivosTests.Nueva(Path.Combine(Util.Perfil, "Crece"));
             try
             {
                 Assert.Contains("primera vez", Chat("que ha crecido").Explicacion);

@@ -6,7 +6,7 @@ using Xunit;
 namespace EllaNex.Tests
 {
     // Limpieza rápida, papelera, duplicados, instaladores viejos y qué ocupa más, pedidos por el chat.
-    public class MotorParte2Tests
+    public class MotorLimpiezaTests
     {
         static string Archivo(string ruta, byte[] contenido, int diasAtras = 0)
         {

@@ -7,7 +7,7 @@ using Xunit;
 namespace EllaNex.Tests
 {
     // Ordenar, crear, mover, buscar, deshacer y la cuarentena, como los piden el chat y las páginas.
-    public class MotorParte1Tests
+    public class MotorArchivosTests
     {
         static readonly DateTime Antes = DateTime.Now.AddDays(-3);
 
