@@ -240,9 +240,9 @@ namespace EllaNex
         /// <summary>Ofrecimiento del plan Pro.</summary>
         public static string InvitacionPro(string motivo)
         {
-            // The price and plan wording are fixed text in this method. The motivo passed in is
-            // placed first, followed by a space.
-            return motivo + " Con un plan de EllaNex (desde 14,99 \u20ac/a\u00f1o, con consultas a la IA cada mes) " +
+            // The plan wording is fixed text in this method, with the lowest price from Ventana. The
+            // motivo passed in is placed first, followed by a space.
+            return motivo + " Con un plan de EllaNex (desde " + Ventana.PrecioEsencial + ", con consultas a la IA cada mes) " +
                 "te contesto cualquier pregunta sobre tu PC como un t\u00e9cnico, mirando tu ordenador, y aplico " +
                 "los cambios con un clic. Los tienes en Ajustes.\n\n" +
                 "Ahora mismo puedo con \u00f3rdenes como \"limpia el PC\", \"va lento\", \"qu\u00e9 ocupa m\u00e1s\" u \"ordena Descargas\".";

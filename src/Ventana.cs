@@ -476,7 +476,7 @@ namespace EllaNex {
    cont.Controls.Add(Estilo.Parrafo("Este es el estado de tus discos. Con un clic quito la basura sin tocar nada tuyo.", ancho));
 
    if (!Licencia.PuedeAplicar) {
-    cont.Controls.Add(new Label { Text = Licencia.Caducada ? AvisoCaducada() : "Estás usando la versión gratuita: analizo todo tu PC y te enseño cuánto puedes liberar. Para aplicar los cambios, elige un plan (desde 14,99 €/año).",
+    cont.Controls.Add(new Label { Text = Licencia.Caducada ? AvisoCaducada() : "Estás usando la versión gratuita: analizo todo tu PC y te enseño cuánto puedes liberar. Para aplicar los cambios, elige un plan (desde " + PrecioEsencial + ").",
      AutoSize = true, MaximumSize = new Size(ancho, 0), Font = Estilo.F(10, FontStyle.Bold), ForeColor = Licencia.Caducada ? Estilo.Rojo : Estilo.Azul, Margin = new Padding(0, 0, 0, Estilo.S(6)) });
     var filaPlanes = Fila();
     var b = Estilo.Boton("Ver planes", true, true);
